@@ -55,7 +55,7 @@ internal static class Program
                 s.SensorType != SensorType.Power) continue;
             // Each row has six tab-separated fields: type, index, hardware name, sensor type,
             // sensor name, value. The invariant culture keeps the decimal point a '.', e.g. 45.5
-            // for 45.5.
+            // rather than 45,5.
             sb.Append(type).Append('\t').Append(index).Append('\t')
               .Append(Clean(hw.Name)).Append('\t').Append(s.SensorType).Append('\t')
               .Append(Clean(s.Name)).Append('\t')
